@@ -6,6 +6,8 @@ using MelonLoader;
 using HarmonyLib;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(ZenvaZa.Core), "ZenvaZa", "1.0.0", null)]
+
 namespace ZenvaZa
 {
     public class Core : MelonMod
