@@ -244,7 +244,7 @@ namespace ZenvaZa
                 // Limb hits only count within 1.2 s of the last seen shot, because the hit
                 // position and direction are rebuilt from that shot's muzzle.
                 if (dt > 1.2f) { if (dbgNoShot < 3) { dbgNoShot++; Log("limb hit ignored (no shot in the last 1.2s)"); } return; }
-                if (dbgHit < 12) { dbgHit++; Log("limb hit: " + PathOf(__instance.transform) + " | seconds since last shot: " + dt.ToString("0.00")); }
+                if (dbgHit++ < 12) { Log("limb hit: " + PathOf(__instance.transform) + " | seconds since last shot: " + dt.ToString("0.00")); }
                 Transform root = FindRoot(__instance.transform);
                 if (root == null) { Why("name has no match for the filter '" + eFilter.Value + "'"); return; }
                 var col = __instance.GetComponent<Collider>();
