@@ -394,8 +394,8 @@ namespace ZenvaZa
             for (int i = 0; i < nfan; i++)
             {   //spray along the shot
                 Vector3 dir = (d + UnityEngine.Random.insideUnitSphere * sl).normalized;
-                float fs = Rnd(0.8f, ForceRef);
-                SpawnDrop(p + d * 0.02f, dir * Rnd(ForceRef, 5.5f) * fan, 0.0022f * fs, v, fs, 1f, true);
+                float fs = Rnd(0.8f, 1.5f);
+                SpawnDrop(p + d * 0.02f, dir * Rnd(1.5f, 5.5f) * fan, 0.0022f * fs, v, fs, 1f, true);
             }
             int nb = Mathf.Clamp(Mathf.RoundToInt(5f * sp * g), 0, 25);
             for (int i = 0; i < nb; i++)
@@ -415,7 +415,7 @@ namespace ZenvaZa
         {
             zones.Add(new HitZone { pos = p, until = Time.time + ZoneTime });
             // Only the last eight hit zones are kept.
-            if (zones.Count > 8) zones.RemoveAt(0);
+            if (zones.Count > MaxZones) zones.RemoveAt(0);
         }
 
         private static bool IsDecalName(string nm)
@@ -571,7 +571,7 @@ namespace ZenvaZa
             }
 
             //  smear mesh: pointed head at (0,1) over a flat tail at y 0, 1 wide
-            streakMesh = MakePoly(new Vector2(0f, 0.4f), new[] { new Vector2(-0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0.5f, ZoneTime), new Vector2(0f, 1f), new Vector2(-0.5f, ZoneTime) });
+            streakMesh = MakePoly(new Vector2(0f, 0.4f), new[] { new Vector2(-0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0.5f, 0.9f), new Vector2(0f, 1f), new Vector2(-0.5f, 0.9f) });
             ready = true;
         }
 
@@ -716,16 +716,16 @@ namespace ZenvaZa
                     int nf = d.spray ? (sp > 6f ? 3 : 2) : 1;
                     for (int i = 0; i < nf; i++)
                         Splat(pt + sl * Rnd(0.05f, 0.12f + sp * 0.03f) + UnityEngine.Random.insideUnitSphere * 0.03f, n,
-                              Rnd(0.008f, 0.02f) * d.size * (1f + sp * 0.06f), sl, 1f + Mathf.Min(ForceRef, sp * 0.2f));
+                              Rnd(0.008f, 0.02f) * d.size * (1f + sp * 0.06f), sl, 1f + Mathf.Min(1.5f, sp * 0.2f));
                 }
             }
             else
             {
                 if (!eWalls.Value) return;
                 //  wall: a splat stretched by the impact speed, sometimes a runner
-                Vector3 dn = Mathf.Min(0.1f, Mathf.Sqrt(d.area / Mathf.PI) * Rnd(0.8f, ForceRef) * (1f + sp * 0.12f)) * Vector3.one;
+                Vector3 dn = Mathf.Min(0.1f, Mathf.Sqrt(d.area / Mathf.PI) * Rnd(0.8f, 1.5f) * (1f + sp * 0.12f)) * Vector3.one;
                 Vector3 vtan = Vector3.ProjectOnPlane(d.v, n);
-                Splat(pt, n, dn.x, vtan, 1f + Mathf.Min(ForceRef, sp * 0.18f));
+                Splat(pt, n, dn.x, vtan, 1f + Mathf.Min(1.5f, sp * 0.18f));
                 if (d.spray && sp > 4f) Splat(pt + Vector3.ProjectOnPlane(UnityEngine.Random.insideUnitSphere, n) * 0.05f, n, dn.x * 0.45f, vtan, 1.8f);
                 // Runners start only on walls and downward-facing surfaces no steeper than n.y
                 // -0.5, 40 percent of the time.
@@ -931,7 +931,7 @@ namespace ZenvaZa
             // Probe reach is 1.5 times the radius implied by the area plus 12 cm, but never beyond
             // the max puddle radius setting; probeR records this so AddToPuddle can tell when the
             // puddle has outgrown its last probe.
-            float len = Mathf.Min(ePudMax.Value, Mathf.Sqrt(p.area / Mathf.PI) * ForceRef + 0.12f);
+            float len = Mathf.Min(ePudMax.Value, Mathf.Sqrt(p.area / Mathf.PI) * 1.5f + 0.12f);
             p.probeR = len;
             Vector3 o = p.c + p.n * 0.04f;
             for (int i = 0; i < PV; i++)

@@ -12,8 +12,8 @@ internal class Puddle
 {
     public Vector3 c, n, px, py; public float area, probeR, off;
     public Stain st; public Mesh mesh;
-    public float[] noise = new float[16];
-    public float[] cur = new float[16]; public float[] lim = new float[16]; public float[] goal = new float[16];
+    public float[] noise = new float[Core.PV];
+    public float[] cur = new float[Core.PV]; public float[] lim = new float[Core.PV]; public float[] goal = new float[Core.PV];
     public bool needProbe = true, goalDirty = true, dirty = true;
 }
 
