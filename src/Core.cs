@@ -67,7 +67,7 @@ namespace ZenvaZa
         private static readonly float[] CosT = new float[PV], SinT = new float[PV];
         private static float ageTimer, statusTimer;
         private static int landLog, resetLog;
-        private const System.Reflection.BindingFlags BF = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.IgnoreCase;
+        private const BindingFlags BF = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.IgnoreCase;
 
         public override void OnInitializeMelon()
         {
@@ -113,11 +113,11 @@ namespace ZenvaZa
         {
             float t = 0;
             while (t < 8f) { t += Time.deltaTime; yield return null; }
-            try { I.TryHook(false); }
+            try { I.TryHook(); }
             catch (Exception e) { Err("delayed hook", e); }
         }
 
-        private void TryHook(bool unused)
+        private void TryHook()
         {
             try
             {
@@ -132,8 +132,8 @@ namespace ZenvaZa
 
         private int PatchHooks()
         {
-            return 0 + PatchOne("Il2CppSLZ.Marrow.PuppetMasta.MuscleCollisionBroadcaster", "ReceiveAttack", 1, "OnHit", false)
-                     + PatchOne("Il2CppSLZ.Marrow.Gun", "Fire", 0, "OnFire", true);
+            return PatchOne("Il2CppSLZ.Marrow.PuppetMasta.MuscleCollisionBroadcaster", "ReceiveAttack", 1, "OnHit", false)
+                 + PatchOne("Il2CppSLZ.Marrow.Gun", "Fire", 0, "OnFire", true);
         }
 
         private int PatchOne(string typeName, string method, int paramCount, string hookName, bool asPrefix)
@@ -182,7 +182,7 @@ namespace ZenvaZa
                 p.CreateFloat("Blood Brightness", Color.white, eBright.Value, 0.1f, 0.1f, 2f, v => { eBright.Value = v; ApplyColors(); MelonPreferences.Save(); });
                 p.CreateFunction("Clear All Blood", red, () => ResetAll());
                 p.CreateFunction("Dump Blood Objects (log)", Color.yellow, () => DumpBlood());
-                p.CreateFunction("Re-hook (if hits do nothing)", Color.yellow, () => { if (!hooked) I.TryHook(false); });
+                p.CreateFunction("Re-hook (if hits do nothing)", Color.yellow, () => { if (!hooked) I.TryHook(); });
                 menuBuilt = true;
                 Log("BoneMenu page ready.");
             }
@@ -216,7 +216,7 @@ namespace ZenvaZa
             {
                 if (eOn == null || !eOn.Value || __instance == null) return;
                 Transform fp = Get(__instance, "firePointTransform", "firePoint", "muzzle") as Transform;
-                if (dbg < 3) { dbg++; Log("shot seen, fire point " + (fp != null ? "found" : "NOT found (using gun transform)")); }
+                if (dbgShot < 3) { dbgShot++; Log("shot seen, fire point " + (fp != null ? "found" : "NOT found (using gun transform)")); }
                 //  no fire point: use the gun's own transform
                 if (fp == null) fp = __instance.transform;
                 lastShotTime = Time.time;
@@ -227,7 +227,7 @@ namespace ZenvaZa
         }
 
         private static Vector3 shotPos;
-        private static int dbg, dbgHit, dbgNoShot, cacheLog, sweepLog;
+        private static int dbgShot, dbgHit, dbgNoShot, cacheLog, sweepLog;
 
         private static void Why(string s)
         {   //first twelve real skips only
@@ -482,7 +482,7 @@ namespace ZenvaZa
                         if ((wp - zones[z].pos).sqrMagnitude <= ZoneRadius2) { near = true; break; }
                     if (!near) continue;
                     //  fx objects are particle systems, the rest decals
-                    var fx = t.GetComponent<UnityEngine.ParticleSystem>();
+                    var fx = t.GetComponent<ParticleSystem>();
                     if (fx != null)
                     {
                         if (fx.isPlaying || fx.particleCount > 0)
@@ -689,7 +689,7 @@ namespace ZenvaZa
                 if (dead) { drops[i] = drops[drops.Count - 1]; drops.RemoveAt(drops.Count - 1); continue; }
                 d.p = np;
                 float sp = d.v.magnitude;
-                var rot = Quaternion.LookRotation((sp > 0.01f ? d.v / sp : Vector3.down));
+                var rot = Quaternion.LookRotation(sp > 0.01f ? d.v / sp : Vector3.down);
                 float blob = 0.0065f * d.size;   //width across the heading
                 var sc = new Vector3(blob, blob, Mathf.Clamp(blob + sp * 0.004f, blob, 0.04f));   //stretches with speed
                 //  one DrawMesh per visible drop per frame
@@ -723,10 +723,10 @@ namespace ZenvaZa
             {
                 if (!eWalls.Value) return;
                 //  wall: a splat stretched by the impact speed, sometimes a runner
-                Vector3 dn = Mathf.Min(0.1f, Mathf.Sqrt(d.area / Mathf.PI) * Rnd(0.8f, 1.5f) * (1f + sp * 0.12f)) * Vector3.one;
+                float dn = Mathf.Min(0.1f, Mathf.Sqrt(d.area / Mathf.PI) * Rnd(0.8f, 1.5f) * (1f + sp * 0.12f));
                 Vector3 vtan = Vector3.ProjectOnPlane(d.v, n);
-                Splat(pt, n, dn.x, vtan, 1f + Mathf.Min(1.5f, sp * 0.18f));
-                if (d.spray && sp > 4f) Splat(pt + Vector3.ProjectOnPlane(UnityEngine.Random.insideUnitSphere, n) * 0.05f, n, dn.x * 0.45f, vtan, 1.8f);
+                Splat(pt, n, dn, vtan, 1f + Mathf.Min(1.5f, sp * 0.18f));
+                if (d.spray && sp > 4f) Splat(pt + Vector3.ProjectOnPlane(UnityEngine.Random.insideUnitSphere, n) * 0.05f, n, dn * 0.45f, vtan, 1.8f);
                 // Runners start only on walls and downward-facing surfaces no steeper than n.y
                 // -0.5, 40 percent of the time.
                 if (n.y > -0.5f && Rnd(0f, 1f) < 0.4f) StartRunner(pt, n, d.area);
